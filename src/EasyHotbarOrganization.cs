@@ -19,6 +19,83 @@ using UnityEngine.UI;
 
 namespace EasyHotbarOrganization
 {
+    // The plug-in's start, run by BepInEx. Binds the two settings, sets up the Hotbar
+    // Modifier and the mover, joins the Controls menu and the language to them and
+    // patches the game.
+
+    [BepInPlugin(PluginGuid, "EasyHotbarOrganization", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        public const string PluginGuid = "EasyHotbarOrganization";
+
+        /// <summary>
+        /// Every class logs through the plug-in's log source.
+        /// </summary>
+        public static ManualLogSource Log { get; private set; }
+
+        private void Awake()
+        {
+            Log = Logger;
+            var input = new ModInput();
+            var mover = gameObject.AddComponent<HotbarMover>();
+            mover.Enabled = Config.Bind("General", "Enabled", true, "Hold the Hotbar Modifier and press a hotbar key or scroll to move the item in hand");
+            mover.LogSteps = Config.Bind("General", "LogSteps", false, "Log each step of a move");
+            mover.Input = input;
+            ControlsMenu.Init(input);
+            Strings.Hook();
+            new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
+            Log.LogInfo("EasyHotbarOrganization loaded");
+        }
+
+        // Rows noticed while the menu was being enabled are added on the next frame.
+        private void Update() => ControlsMenu.ProcessPending();
+    }
+
+    // The Hotbar Modifier: a button with one keyboard and one controller binding, enabled
+    // from the start. The binding ids are fixed, so the menu row's cells find the same
+    // bindings in every session.
+
+    public class ModInput
+    {
+        public static readonly Guid ModifierKeyboardId = new Guid("6d2c3f1e-8a47-4b0e-9c35-1f7a2b9e4d01");
+        public static readonly Guid ModifierControllerId = new Guid("b81e5a90-2f63-4c7d-a4e8-0c9d3b7f6e12");
+
+        public readonly InputAction Modifier = new InputAction("HotbarModifier", InputActionType.Button);
+
+        public ModInput()
+        {
+            Modifier.AddBinding(new InputBinding { path = "<Keyboard>/leftAlt", groups = "Keyboard", id = ModifierKeyboardId });
+            Modifier.AddBinding(new InputBinding { path = "<Gamepad>/leftShoulder", groups = "Controller", id = ModifierControllerId });
+            Modifier.Enable();
+        }
+    }
+
+    // The plug-in's own text in English, German, French and Spanish. Get gives an entry in
+    // the selected locale's language, English where a language has none; LanguageChanged
+    // is raised when the player picks another language.
+
+    public static class Strings
+    {
+        private static readonly Dictionary<string, Dictionary<string, string>> Table = new Dictionary<string, Dictionary<string, string>>
+        {
+            ["en"] = new Dictionary<string, string> { ["ModifierRow"] = "Hotbar Modifier", ["HoldTag"] = "(hold)" },
+            ["de"] = new Dictionary<string, string> { ["ModifierRow"] = "Hotbar-Modifikator", ["HoldTag"] = "(halten)" },
+            ["fr"] = new Dictionary<string, string> { ["ModifierRow"] = "Modificateur de barre rapide", ["HoldTag"] = "(maintenir)" },
+            ["es"] = new Dictionary<string, string> { ["ModifierRow"] = "Modificador de barra rápida", ["HoldTag"] = "(mantener)" },
+        };
+
+        public static event Action LanguageChanged;
+
+        public static void Hook() => LocalizationSettings.SelectedLocaleChanged += _ => LanguageChanged?.Invoke();
+
+        public static string Get(string key)
+        {
+            // Region variants such as "de-DE" take their language's entries.
+            var code = LocalizationSettings.SelectedLocale?.Identifier.Code?.Split('-')[0];
+            return code != null && Table.TryGetValue(code, out var entries) && entries.TryGetValue(key, out var text) ? text : Table["en"][key];
+        }
+    }
+
     // Marks an injected row and remembers the row it was cloned from.
     public class HotbarRow : MonoBehaviour
     {
@@ -685,5 +762,43 @@ namespace EasyHotbarOrganization
                 if (pair.Value == item) return pair.Key;
             return -1;
         }
+    }
+
+    // The game's hotbar keys, scroll and deselect go to the mover first; the game's own
+    // handling is skipped when the mover takes them.
+
+    [HarmonyPatch(typeof(PlayerInventory), "OnSlotKey")]
+    internal static class SlotKeyPatch
+    {
+        private static bool Prefix(PlayerInventory __instance, int slot) => !HotbarMover.Instance.OnSelectSlot(__instance, slot);
+    }
+
+    [HarmonyPatch(typeof(PlayerInventory), "OnScroll")]
+    internal static class ScrollPatch
+    {
+        private static bool Prefix(PlayerInventory __instance, int dir) => !HotbarMover.Instance.OnScroll(__instance, dir);
+    }
+
+    [HarmonyPatch(typeof(PlayerInventory), "OnDeselect")]
+    internal static class DeselectPatch
+    {
+        private static bool Prefix(PlayerInventory __instance, InputAction.CallbackContext context) => !HotbarMover.Instance.OnDeselect(__instance, context);
+    }
+
+    // The game's own held-item update waits while a move runs, so it doesn't take the hand
+    // away in the middle of a swap.
+
+    [HarmonyPatch(typeof(PlayerInventory), "UpdateHeldItem")]
+    internal static class UpdateHeldItemPatch
+    {
+        private static bool Prefix(PlayerInventory __instance) => !HotbarMover.Instance.HoldsBackHeldUpdate(__instance);
+    }
+
+    // A drop while a move runs would drop the item in the middle of the swap.
+
+    [HarmonyPatch(typeof(PlayerHolding), "Drop")]
+    internal static class DropPatch
+    {
+        private static bool Prefix() => !HotbarMover.Instance.BlocksDrop;
     }
 }
