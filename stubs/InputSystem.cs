@@ -57,10 +57,8 @@ namespace UnityEngine.InputSystem
 
         public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
 
-        // A mask matches a binding that has each of the parts the mask sets.
-        public bool Matches(InputBinding binding)
-            => (path == null || string.Equals(path, binding.path, StringComparison.OrdinalIgnoreCase))
-            && (groups == null || (binding.groups ?? "").Split(';').Contains(groups));
+        // A group mask matches a binding in that group.
+        public bool Matches(InputBinding binding) => (binding.groups ?? "").Split(';').Contains(groups);
     }
 
     public class InputControl
@@ -70,10 +68,8 @@ namespace UnityEngine.InputSystem
         internal bool Down;
         internal int PressedFrame = -1;
 
-        public string path { get; private set; }
-
         internal static InputControl Get(string path)
-            => All.TryGetValue(path, out var c) ? c : All[path] = new InputControl { path = path };
+            => All.TryGetValue(path, out var c) ? c : All[path] = new InputControl();
 
         internal static IEnumerable<InputControl> Pressed => All.Values.Where(c => c.Down).ToList();
     }
