@@ -50,7 +50,7 @@ static void PrintHotbar()
     var inventory = Player.LocalPlayer.Inventory;
     var slots = Enumerable.Range(0, 9).Select(i => $"{i + 1}:{(inventory._items.TryGetValue((byte)i, out var item) && item ? item.name : "-")}");
     var held = Player.LocalPlayer.Holding.HeldItem;
-    Console.WriteLine($"hotbar {string.Join(" ", slots)} | selected {inventory.LocalCurSlot + 1} | in hand {(held ? held.name : "nothing")}");
+    Console.WriteLine($"hotbar {string.Join(" ", slots)} | selected {(inventory.LocalCurSlot < 0 ? "none" : inventory.LocalCurSlot + 1)} | in hand {(held ? held.name : "nothing")}");
 }
 
 // Each column's rows: the label, what each cell shows, and where the keyboard cell leads up and down.
