@@ -243,7 +243,6 @@ public static class Session
         // The previous session leaves, so that only this one's objects run.
         foreach (var old in Objects) Object.Destroy(old);
         Objects.Clear();
-        InputSystem.ReleaseAll();
         if (GameInfo.Input == null) GameInfo.Input = CreateInput();
 
         Server.Instance = Own("Server").AddComponent<Server>();
