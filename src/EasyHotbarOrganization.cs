@@ -597,7 +597,7 @@ namespace EasyHotbarOrganization
                     float deadline = Time.unscaledTime + ConfirmTimeout;
                     while (!Confirmed(inventory, source, target, other))
                     {
-                        if (Time.unscaledTime > deadline || (player == null))
+                        if (Time.unscaledTime > deadline || player == null)
                         {
                             Plugin.Log.LogWarning($"Move {source + 1} → {target + 1}: the host didn't confirm in time");
                             // A timeout drops the rest of the queue. The break only leaves the
