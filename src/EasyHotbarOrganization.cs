@@ -168,9 +168,8 @@ namespace EasyHotbarOrganization
 
         // The row is the highest ancestor whose parent holds no cell bound to
         // another action.
-        private static Transform FindRow(Transform t)
+        private static Transform FindRow(Transform node)
         {
-            var node = t;
             while (node.parent != null)
             {
                 var siblings = node.parent.GetComponentsInChildren<RebindActionUI>(true);
